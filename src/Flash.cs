@@ -79,6 +79,9 @@ namespace FenteDex
         [DllImport("OEM_Library.dll", EntryPoint = "OEM_FlashReset", CallingConvention = CallingConvention.Cdecl)]
         public static extern void OEM_FlashReset();
 
+        [DllImport("OEM_Library.dll", EntryPoint = "OEM_EndUpdateTask", CallingConvention = CallingConvention.Cdecl)]
+        public static extern void OEM_EndUpdateTask();
+
         [DllImport("OEM_Library.dll", EntryPoint = "OEM_GetKBType", CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.LPStr)]
         public static extern void OEM_GetKBType(byte[] kbtype);

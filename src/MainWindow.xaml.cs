@@ -236,7 +236,7 @@ namespace FenteDex
 			// discarded.
 			File.Create(logfile).Close();
 			//取得工具版本資訊
-			string toolVersion = common.ReadVersionIni(exepath + "version.ini");
+			string toolVersion = common.readversionini(exepath + "version.ini");
 
 			Writelog(logfile, "Tool Version: " + toolVersion);
 
@@ -1189,7 +1189,7 @@ namespace FenteDex
 			CDC = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
 			CDC.CreateSubKey("PDFWVersion");
 			CDC = CDC.OpenSubKey("PDFWVersion", true);
-			CDC.SetValue("Version", common.ReadVersionIni(exepath + "version.ini"));
+			CDC.SetValue("Version", common.readversionini(exepath + "version.ini"));
 			CDC.SetValue("PDICVersion", host.sICVersion);
 			CDC.SetValue("DisplayName", "ZENRONOR");
 			CDC.SetValue("CurrentPDVersion", now_version);
@@ -1210,7 +1210,7 @@ namespace FenteDex
 			CDC.CreateSubKey("PDFWVersion");
 			RegistryKey Version = CDC.OpenSubKey("PDFWVersion", true);
 			Version.SetValue("DisplayName", "ZENRONOR");
-			Version.SetValue("Version", common.ReadVersionIni(exepath + "version.ini"));
+			Version.SetValue("Version", common.readversionini(exepath + "version.ini"));
 			Version.Close();
 		}
 

@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using NUnit.Framework;
+
+namespace FenteDex.Tests
+{
+    /// <summary>
+    /// The machine the program runs on: the registry and the files beside the program. Reset gives
+    /// each test a new one.
+    /// </summary>
+    static class Machine
+    {
+        public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string Settings = Path.Combine(Path.GetTempPath(), "fentedex-tests");
+
+        public static void Prepare()
+        {
+            // The program reads TestFwFileName.txt from the working folder, as when started from its own.
+            Directory.SetCurrentDirectory(Folder);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Settings, "registry"));
+        }
+
+        public static void Reset()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\BRIVERIA", false);
+        }
+
+        public static string Value(string name) =>
+            (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\PDFWVersion")?.GetValue(name) as string)?.TrimEnd('\0');
+
+        public static bool Wait(Func<bool> condition, double seconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.Elapsed.TotalSeconds > seconds) return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+    }
+
+    /// <summary>The program as Program.Main starts it, on a thread of its own; the test drives its window.</summary>
+    sealed class App : IDisposable
+    {
+        readonly Thread thread;
+        Exception error;
+        Form1 form;
+
+        public App()
+        {
+            thread = new Thread(() =>
+            {
+                try { typeof(Form1).Assembly.EntryPoint.Invoke(null, null); }
+                catch (Exception e) { error = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.That(Machine.Wait(() => (form = Application.OpenForms.OfType<Form1>().FirstOrDefault())?.Visible == true || !thread.IsAlive, 30), "the window did not open");
+            Assert.That(error, Is.Null);
+        }
+
+        public T Get<T>(Func<Form1, T> read) => (T)form.Invoke(read, form);
+
+        public Control this[string name] => Get(f => f.Controls[name]);
+
+        /// <summary>Whether the control shows, false once the window is gone.</summary>
+        public bool Shows(string name)
+        {
+            try { return thread.IsAlive && Get(f => f.Controls[name].Visible); }
+            catch (Exception) { return false; }
+        }
+
+        public bool Enabled(string name) => Get(f => f.Controls[name].Enabled);
+
+        public void Click(string button) => form.Invoke((Action)(() => ((Button)form.Controls[button]).PerformClick()));
+
+        /// <summary>Raises a protected Control event method, as the window system would.</summary>
+        public void Raise(Control target, string method, EventArgs args) =>
+            form.Invoke((Action)(() => typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, new object[] { args })));
+
+        public bool Closes(double seconds)
+        {
+            bool closed = thread.Join(TimeSpan.FromSeconds(seconds));
+            Assert.That(error, Is.Null);
+            return closed;
+        }
+
+        /// <summary>
+        /// Closes the window unless it is updating: that one closes itself after its countdown, and
+        /// closing it sooner ends the program. Then waits for the update thread, which goes on for a
+        /// moment after the window closes.
+        /// </summary>
+        public void Dispose()
+        {
+            if (!Shows("updateButton")) thread.Join(TimeSpan.FromSeconds(120));
+            if (thread.IsAlive) form.Invoke((Action)form.Close);
+            thread.Join();
+            (typeof(Form1).GetField("flashthread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form) as Thread)?.Join();
+        }
+    }
+}
