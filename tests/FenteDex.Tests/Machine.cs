@@ -11,28 +11,43 @@ using NUnit.Framework;
 namespace FenteDex.Tests
 {
     /// <summary>
-    /// The machine the program runs on: the registry and the files beside the program. Reset gives
-    /// each test a new one.
+    /// The machine the program runs on: the settings of the stand-ins in stubs/, the registry and
+    /// the log folder. Reset gives each test a new one: AC on with 80 %, Windows 10.0.22631, board
+    /// G513QR.
     /// </summary>
     static class Machine
     {
         public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Settings = Path.Combine(Path.GetTempPath(), "fentedex-tests");
+        // Where Mono, with MONO_IOMAP, writes C:\ProgramData\BRIVERIA\EvvoRoLog: under the working folder.
+        const string LogFolder = "C:/ProgramData/BRIVERIA/EvvoRoLog";
 
         public static void Prepare()
         {
             // The program reads TestFwFileName.txt from the working folder, as when started from its own.
             Directory.SetCurrentDirectory(Folder);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Settings, "registry"));
+            Environment.SetEnvironmentVariable("FENTEDEX_POWER", Path.Combine(Settings, "power"));
         }
 
         public static void Reset()
         {
+            if (Directory.Exists(LogFolder)) Directory.Delete(LogFolder, true);
+            Directory.CreateDirectory(LogFolder);
+            Directory.CreateDirectory(Settings);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\BRIVERIA", false);
+            Power(true, 80);
+            Environment.SetEnvironmentVariable("FENTEDEX_OS_VERSION", "10.0.22631");
+            Environment.SetEnvironmentVariable("FENTEDEX_PRODUCT", "G513QR");
         }
+
+        public static void Power(bool ac, int battery) =>
+            File.WriteAllText(Environment.GetEnvironmentVariable("FENTEDEX_POWER"), $"AC={(ac ? 1 : 0)}\nBattery={battery}\n");
 
         public static string Value(string name) =>
             (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\PDFWVersion")?.GetValue(name) as string)?.TrimEnd('\0');
+
+        public static string Log => string.Concat(Directory.GetFiles(LogFolder).Select(File.ReadAllText));
 
         public static bool Wait(Func<bool> condition, double seconds)
         {

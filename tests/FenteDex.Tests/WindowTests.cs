@@ -6,7 +6,7 @@ using NUnit.Framework;
 
 namespace FenteDex.Tests
 {
-    /// <summary>Job J1: start.</summary>
+    /// <summary>Jobs J1 (start) and J6 (drag).</summary>
     public class WindowTests
     {
         [SetUp]
@@ -29,6 +29,13 @@ namespace FenteDex.Tests
                 app.Raise(app["updateButton"], "OnMouseLeave", EventArgs.Empty);
                 Assert.That(Shown(), Is.EqualTo(Resources.belvodex_btn_background_normal.GetPixel(0, 0)));
             }
+        }
+
+        [Test]
+        public void Left_press_on_the_window_hands_the_drag_to_the_window_system()
+        {
+            using (var app = new App())
+                Assert.That(() => app.Raise(app.Get(f => f), "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 10, 0)), Throws.Nothing);
         }
     }
 }
