@@ -109,15 +109,21 @@ namespace FenteDex.Tests
 
         /// <summary>
         /// Closes the window unless it is updating: that one closes itself after its countdown, and
-        /// closing it sooner ends the program. Then waits for the update thread, which goes on for a
-        /// moment after the window closes.
+        /// closing it sooner ends the program, as does a power watcher that finds it gone. So the
+        /// machine is plugged in first and the watchers end, and the update thread, which goes on
+        /// for a moment after the window closes, is waited for.
         /// </summary>
         public void Dispose()
         {
+            Machine.Power(true, 100);
+            foreach (string watcher in new[] { "checkacthread", "checkbatterythread" })
+                Worker(watcher)?.Join(TimeSpan.FromSeconds(10));
             if (!Shows("updateButton")) thread.Join(TimeSpan.FromSeconds(120));
             if (thread.IsAlive) form.Invoke((Action)form.Close);
             thread.Join();
-            (typeof(Form1).GetField("flashthread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form) as Thread)?.Join();
+            Worker("flashthread")?.Join();
         }
+
+        Thread Worker(string field) => typeof(Form1).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form) as Thread;
     }
 }
