@@ -3,24 +3,29 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Ionic.Zip;
 using Microsoft.Win32;
 using NUnit.Framework;
 
 namespace FenteDex.Tests
 {
     /// <summary>
-    /// The machine the program runs on: the settings of the stand-ins in stubs/, the registry and
-    /// the log folder. Reset gives each test a new one: AC on with 80 %, Windows 10.0.22631, board
-    /// G513QR.
+    /// The machine the program runs on: the settings of the stand-ins in stubs/, the registry, the
+    /// log folder and the files beside the program. Reset gives each test a new one: a device on
+    /// firmware 22121001 that needs the update, AC on with 80 %, Windows 10.0.22631, board G513QR,
+    /// three running lighting services.
     /// </summary>
     static class Machine
     {
         public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
         static readonly string Settings = Path.Combine(Path.GetTempPath(), "fentedex-tests");
+        static readonly string Services = Path.Combine(Settings, "services");
         // Where Mono, with MONO_IOMAP, writes C:\ProgramData\BRIVERIA\EvvoRoLog: under the working folder.
         const string LogFolder = "C:/ProgramData/BRIVERIA/EvvoRoLog";
+        public static readonly string[] LightingServices = { "ArmouryCrateService", "ROG Live Service", "LightingService" };
 
         public static void Prepare()
         {
@@ -28,26 +33,57 @@ namespace FenteDex.Tests
             Directory.SetCurrentDirectory(Folder);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Settings, "registry"));
             Environment.SetEnvironmentVariable("FENTEDEX_POWER", Path.Combine(Settings, "power"));
+            Environment.SetEnvironmentVariable("FENTEDEX_DEVICE", Path.Combine(Settings, "device"));
+            Environment.SetEnvironmentVariable("FENTEDEX_SERVICES", Services);
         }
 
         public static void Reset()
         {
             if (Directory.Exists(LogFolder)) Directory.Delete(LogFolder, true);
             Directory.CreateDirectory(LogFolder);
-            Directory.CreateDirectory(Settings);
+            Directory.CreateDirectory(Services);
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\BRIVERIA", false);
+            File.Delete(Path.Combine(Folder, "fw.zip"));
+            File.Delete("TestFwFileName.txt");
             Power(true, 80);
             Environment.SetEnvironmentVariable("FENTEDEX_OS_VERSION", "10.0.22631");
             Environment.SetEnvironmentVariable("FENTEDEX_PRODUCT", "G513QR");
+            Device("22121001");
+            foreach (string service in LightingServices)
+                File.WriteAllText(Path.Combine(Services, service), "Running");
         }
 
         public static void Power(bool ac, int battery) =>
             File.WriteAllText(Environment.GetEnvironmentVariable("FENTEDEX_POWER"), $"AC={(ac ? 1 : 0)}\nBattery={battery}\n");
 
+        public static void Device(string firmware, bool eeprom = true) =>
+            File.WriteAllText(Environment.GetEnvironmentVariable("FENTEDEX_DEVICE"),
+                $"FwVersion={firmware}\nIcVersion=100300\nPdDevice=65994\nMuxVersion=MUX_00\nVendorID=1105\nEEPROM={(eeprom ? 1 : 0)}\n");
+
+        public static string DeviceFirmware =>
+            File.ReadAllLines(Environment.GetEnvironmentVariable("FENTEDEX_DEVICE")).Single(line => line.StartsWith("FwVersion=")).Substring(10);
+
+        /// <summary>An image file name in the form the program parses, and the version it holds.</summary>
+        public static (string name, string content) Image(string version = "230115_01", string device = "65994", string ic = "1003", string project = "G513Q", string mux = "00") =>
+            ($"PD{version}_TPS{device}_IC{ic}_00_A_{project}_MUX_{mux}_X.bin", version.Replace("_", "") + "\n");
+
+        /// <summary>fw.zip beside the program, with the password the program opens it with.</summary>
+        public static void Firmware(params (string name, string content)[] images)
+        {
+            using (var zip = new ZipFile { Password = "ZIP_PASSWORD_PLACEHOLDER" })
+            {
+                foreach (var image in images)
+                    zip.AddEntry(image.name, Encoding.ASCII.GetBytes(image.content));
+                zip.Save(Path.Combine(Folder, "fw.zip"));
+            }
+        }
+
         public static string Value(string name) =>
             (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\PDFWVersion")?.GetValue(name) as string)?.TrimEnd('\0');
 
         public static string Log => string.Concat(Directory.GetFiles(LogFolder).Select(File.ReadAllText));
+
+        public static string Service(string name) => File.ReadAllText(Path.Combine(Services, name));
 
         public static bool Wait(Func<bool> condition, double seconds)
         {
