@@ -413,7 +413,7 @@ namespace FenteDex
 				Writelog(logpath + logname, "Remaining battery power is less than 20%.");
                 if (checkbatterythread == null || !checkbatterythread.IsAlive)
                 {
-                    checkbatterythread = new Thread(() => { checkactask(); });
+                    checkbatterythread = new Thread(() => { checkbatterytask(); });
                     checkbatterythread.Start();
                 }
 				check_PowerLevellabel.Visible = true;

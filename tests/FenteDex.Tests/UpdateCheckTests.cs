@@ -1,3 +1,4 @@
+using System.Threading;
 using NUnit.Framework;
 
 namespace FenteDex.Tests
@@ -39,14 +40,18 @@ namespace FenteDex.Tests
         }
 
         [Test]
-        public void Low_battery_disables_update()
+        public void Low_battery_disables_update_until_it_reaches_20_percent()
         {
             Machine.Power(true, 10);
             using (var app = new App())
             {
                 app.Click("updateButton");
                 Assert.That(app.Shows("check_PowerLevellabel"), Is.True);
+                Thread.Sleep(4500); // past the watcher's first poll
                 Assert.That(app.Enabled("updateButton"), Is.False);
+
+                Machine.Power(true, 50);
+                Assert.That(Machine.Wait(() => app.Enabled("updateButton"), 8), Is.True);
             }
         }
     }
