@@ -612,7 +612,7 @@ namespace FenteDex
                 byte[] fw_version = new byte[100];
                 Flash.OEM_GetFWVersion(fw_version);
                 //get PD Firmware Version
-                fwverion = System.Text.Encoding.Default.GetString(fw_version);
+                fwverion = System.Text.Encoding.Default.GetString(fw_version).TrimEnd('\0');
                 Writelog(logpath + logname, "[Initialize] Get FW Version : " + fwverion);
                 fw_version = null;
 
@@ -620,7 +620,7 @@ namespace FenteDex
                 byte[] pdic_version = new byte[30];
                 Flash.OEM_GetPDICInfo(pdic_version);
                 //get PD  IC version
-                pdicverion = System.Text.Encoding.Default.GetString(pdic_version);
+                pdicverion = System.Text.Encoding.Default.GetString(pdic_version).TrimEnd('\0');
                 Writelog(logpath + logname, "[Initialize] Get IC Version : " + pdicverion);
                 pdic_version = null;
 
@@ -628,7 +628,7 @@ namespace FenteDex
                 byte[] pdic_device = new byte[10];
                 Flash.PDPortDevice(pdic_device);
                 //get PD Device
-                pddevice = System.Text.Encoding.Default.GetString(pdic_device);
+                pddevice = System.Text.Encoding.Default.GetString(pdic_device).TrimEnd('\0');
                 Writelog(logpath + logname, "[Initialize] Get PD IC Device : " + pddevice);
                 pdic_device = null;
 
@@ -636,7 +636,7 @@ namespace FenteDex
                 byte[] mux_device = new byte[30];
                 if (pddevice == "65994"){
                     Flash.GetMUXICVersion(mux_device);
-                    muxicversion = System.Text.Encoding.Default.GetString(mux_device);
+                    muxicversion = System.Text.Encoding.Default.GetString(mux_device).TrimEnd('\0');
                 }else{ muxicversion = "MUX_00"; }
                 Writelog(logpath + logname, "[Initialize] MUX IC Version : " + muxicversion);
                 mux_device = null;
@@ -948,7 +948,7 @@ namespace FenteDex
                     // The version is read again after the flash so the registry records the
                     // version now on the device.
                     Flash.OEM_GetFWVersion(new_fw_version);
-                    new_fwversion = System.Text.Encoding.Default.GetString(new_fw_version);
+                    new_fwversion = System.Text.Encoding.Default.GetString(new_fw_version).TrimEnd('\0');
                     new_fw_version = null;
                     flashtask_writeregistry(fwverion, new_fwversion);
                 }

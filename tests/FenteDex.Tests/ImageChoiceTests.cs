@@ -48,7 +48,7 @@ namespace FenteDex.Tests
         [Test]
         public void Images_differing_in_device_ic_version_mux_or_project_are_passed_over()
         {
-            Machine.Firmware(Machine.Image("240101_01", device: "65987"), Machine.Image("240101_01", ic: "1004"),
+            Machine.Firmware(Machine.Image("240101_01", device: "65987"), Machine.Image("240101_01", ic: "1004_00"),
                 Machine.Image("240101_01", mux: "01"), Machine.Image("240101_01", project: "G733Z"));
             Assert.That(Update(), Is.True);
             AssertNotFlashed("22121001");
@@ -66,10 +66,29 @@ namespace FenteDex.Tests
         [Test]
         public void Same_version_is_skipped_with_the_latest_version_label()
         {
-            Machine.Device("23011501");
-            Machine.Firmware(Machine.Image());
+            Machine.Device("23011501", ic: "100301");
+            Machine.Firmware(Machine.Image(ic: "1003_01"));
             Assert.That(Update(), Is.True);
             AssertNotFlashed("23011501");
+        }
+
+        [Test]
+        public void Ic_version_ending_00_forces_the_image_of_the_same_version()
+        {
+            Machine.Device("23011501");
+            Machine.Firmware(Machine.Image());
+            Update();
+            AssertFlashed("23011501", "23011501");
+            StringAssert.Contains("***  Notice ***", Machine.Log);
+        }
+
+        [Test]
+        public void The_mux_version_of_a_65994_device_picks_its_image()
+        {
+            Machine.Device("22121001", mux: "MUX_01");
+            Machine.Firmware(Machine.Image("240101_01"), Machine.Image(mux: "01"));
+            Update();
+            AssertFlashed("23011501", "22121001");
         }
 
         [Test]

@@ -56,16 +56,16 @@ namespace FenteDex.Tests
         public static void Power(bool ac, int battery) =>
             File.WriteAllText(Environment.GetEnvironmentVariable("FENTEDEX_POWER"), $"AC={(ac ? 1 : 0)}\nBattery={battery}\n");
 
-        public static void Device(string firmware, bool eeprom = true) =>
+        public static void Device(string firmware, bool eeprom = true, string ic = "100300", string mux = "MUX_00") =>
             File.WriteAllText(Environment.GetEnvironmentVariable("FENTEDEX_DEVICE"),
-                $"FwVersion={firmware}\nIcVersion=100300\nPdDevice=65994\nMuxVersion=MUX_00\nVendorID=1105\nEEPROM={(eeprom ? 1 : 0)}\n");
+                $"FwVersion={firmware}\nIcVersion={ic}\nPdDevice=65994\nMuxVersion={mux}\nVendorID=1105\nEEPROM={(eeprom ? 1 : 0)}\n");
 
         public static string DeviceFirmware =>
             File.ReadAllLines(Environment.GetEnvironmentVariable("FENTEDEX_DEVICE")).Single(line => line.StartsWith("FwVersion=")).Substring(10);
 
         /// <summary>An image file name in the form the program parses, and the version it holds.</summary>
-        public static (string name, string content) Image(string version = "230115_01", string device = "65994", string ic = "1003", string project = "G513Q", string mux = "00") =>
-            ($"PD{version}_TPS{device}_IC{ic}_00_A_{project}_MUX_{mux}_X.bin", version.Replace("_", "") + "\n");
+        public static (string name, string content) Image(string version = "230115_01", string device = "65994", string ic = "1003_00", string project = "G513Q", string mux = "00") =>
+            ($"PD{version}_TPS{device}_IC{ic}_A_{project}_MUX_{mux}_X.bin", version.Replace("_", "") + "\n");
 
         /// <summary>fw.zip beside the program, with the password the program opens it with.</summary>
         public static void Firmware(params (string name, string content)[] images)
@@ -79,7 +79,7 @@ namespace FenteDex.Tests
         }
 
         public static string Value(string name) =>
-            (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\PDFWVersion")?.GetValue(name) as string)?.TrimEnd('\0');
+            (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\BRIVERIA\PDFWVersion")?.GetValue(name) as string);
 
         public static string Log => string.Concat(Directory.GetFiles(LogFolder).Select(File.ReadAllText));
 
