@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using NUnit.Framework;
 
@@ -21,7 +22,7 @@ namespace FenteDex.Tests
             using (var app = new App())
             {
                 Assert.That(Machine.Wait(() => app.Get(f => ((ProgressBar)f.Controls["myProgressBar1"]).Value) > 15, 30), Is.True);
-                foreach (string service in Machine.LightingServices)
+                foreach (string service in Machine.LightingServices.Concat(Machine.DiagnosisServices))
                     Assert.That(Machine.Service(service), Is.EqualTo("Stopped"));
 
                 Assert.That(Machine.Wait(() => app.Shows("endbutton"), 30), Is.True);
@@ -34,6 +35,9 @@ namespace FenteDex.Tests
             Assert.That(Machine.Value("status"), Is.EqualTo("1"));
             foreach (string service in Machine.LightingServices)
                 Assert.That(Machine.Service(service), Is.EqualTo("Running"));
+            // The program does not wait for CMD.exe.
+            foreach (string service in Machine.DiagnosisServices)
+                Assert.That(Machine.Wait(() => Machine.Service(service) == "Running", 10), Is.True);
         }
 
         [Test]

@@ -16,7 +16,7 @@ namespace FenteDex.Tests
     /// The machine the program runs on: the settings of the stand-ins in stubs/, the registry, the
     /// log folder and the files beside the program. Reset gives each test a new one: a device on
     /// firmware 22121001 that needs the update, AC on with 80 %, Windows 10.0.22631, board G513QR,
-    /// three running lighting services.
+    /// three running lighting services and two running diagnosis services.
     /// </summary>
     static class Machine
     {
@@ -26,6 +26,8 @@ namespace FenteDex.Tests
         // Where Mono, with MONO_IOMAP, writes C:\ProgramData\BRIVERIA\EvvoRoLog: under the working folder.
         const string LogFolder = "C:/ProgramData/BRIVERIA/EvvoRoLog";
         public static readonly string[] LightingServices = { "ArmouryCrateService", "ROG Live Service", "LightingService" };
+        // The services the program stops and starts through CMD.exe.
+        public static readonly string[] DiagnosisServices = { "asussystemdiagnosis", "asussystemanalysis" };
 
         public static void Prepare()
         {
@@ -49,7 +51,7 @@ namespace FenteDex.Tests
             Environment.SetEnvironmentVariable("FENTEDEX_OS_VERSION", "10.0.22631");
             Environment.SetEnvironmentVariable("FENTEDEX_PRODUCT", "G513QR");
             Device("22121001");
-            foreach (string service in LightingServices)
+            foreach (string service in LightingServices.Concat(DiagnosisServices))
                 File.WriteAllText(Path.Combine(Services, service), "Running");
         }
 
