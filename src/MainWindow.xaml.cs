@@ -461,8 +461,8 @@ namespace FenteDex
 				Writelog(logfile, "[Initialize] path no file");
 			}
 
-			string[] fwFiles = Directory.GetFiles(exepath + "fw\\");
-			// An empty fw folder ends the run with status "3". A non-empty folder with no
+			string[] fwFiles = Directory.Exists(exepath + "fw\\") ? Directory.GetFiles(exepath + "fw\\") : new string[0];
+			// An empty or missing fw folder ends the run with status "3". A non-empty folder with no
 			// qualifying file leaves path empty and counts as already up to date.
 			FwFileNotFound = fwFiles.Length == 0;
 
@@ -749,7 +749,8 @@ namespace FenteDex
 				byte[] temp = new byte[100];
 				Flash.OEM_GetFWVersion(temp);
 				new_fwversion = Encoding.Default.GetString(temp).Replace("\0", string.Empty);
-				flashtask_writeregistry(host.dateVersion, new_fwversion);
+				// After a failed flash no previous version is passed, so status "5" stays.
+				flashtask_writeregistry(flashSuccess ? host.dateVersion : "", new_fwversion);
 				temp = null;
 			}
 			#endregion
@@ -773,6 +774,13 @@ namespace FenteDex
 		private async void Worker_OnRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			WriteDebuglog(logfile, "[OnRunWorkerCompleted]");
+			// A failure thrown in the background work ends the run as a failed flash.
+			if (e.Error != null)
+			{
+				Writelog(logfile, "[OnRunWorkerCompleted] " + e.Error.Message);
+				writefw_status("5");
+				delete_fw_file();
+			}
 
 			// Services are restarted whatever the outcome.
 			startServices();
@@ -822,10 +830,11 @@ namespace FenteDex
 
 			RegistryKey CDC;
 			CDC = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
-			CDC.CreateSubKey("PDFWVersion");
+			CDC.CreateSubKey("PDFWVersion").Close();
 			RegistryKey Version = CDC.OpenSubKey("PDFWVersion", true);
 			Version.SetValue("status", fwstatus);
 			Version.Close();
+			CDC.Close();
 		}
 
 		public void WriteDebuglog(string path, string logcontent)
@@ -1303,16 +1312,18 @@ namespace FenteDex
 		private void unzip(string path, string password)
 		{
 			WriteDebuglog(logfile, "Unzipping...");
-			ZipFile zip = ZipFile.Read(path);
-			if (password != null && password != string.Empty)
+			using (ZipFile zip = ZipFile.Read(path))
 			{
-				zip.Password = password;
-			}
-			// Extracts fw.zip into the fw folder beside it, overwriting existing files.
-			string newpath = path.Replace(".zip", "");
-			foreach (ZipEntry entry in zip)
-			{
-				entry.Extract(newpath, ExtractExistingFileAction.OverwriteSilently);
+				if (password != null && password != string.Empty)
+				{
+					zip.Password = password;
+				}
+				// Extracts fw.zip into the fw folder beside it, overwriting existing files.
+				string newpath = path.Replace(".zip", "");
+				foreach (ZipEntry entry in zip)
+				{
+					entry.Extract(newpath, ExtractExistingFileAction.OverwriteSilently);
+				}
 			}
 		}
 
