@@ -54,6 +54,8 @@ namespace FenteDex
         private int backgroundHeight;
         private System.Threading.Thread flashthread, checkacthread, checkbatterythread,updatethread, startservciethread;
         private bool formclose;
+        // Writelog is called from the UI, flash and update threads; one line is written at a time.
+        private static readonly object loglock = new object();
         private bool stopservice;
         private int venderID,venderPDid;
         private bool readmuxsuccess;
@@ -218,10 +220,12 @@ namespace FenteDex
         }
 
         /// <summary>
+        /// Marks the window closed, so the power watchers end and nothing Invokes on it any more.
         /// Restarts the services only when StopService ran in this session, because StopService is
         /// what sets the flag.
         /// </summary>
         private void Form1_FormClosed(object s, FormClosedEventArgs e) {
+            formclose = true;
             if (stopservice) {
                 StartService();
             }
@@ -355,11 +359,12 @@ namespace FenteDex
 
             ////////////////////////確認作業系統
             Writelog(logpath + logname, "GetOSVer: " + GetOSVer());
-            System.Version osversion = new System.Version(GetOSVer());
             System.Version cv_osversion = new System.Version("10.0");
            
             Writelog(logpath + logname, "----------------------------- ");
             try {
+                // An empty version, when the query fails, throws here and is refused below.
+                System.Version osversion = new System.Version(GetOSVer());
                 // Version compares component by component, and an undefined build counts as lower.
                 // "10.0.22631" compares greater than "10.0" and passes, while "6.3.9600" or
                 // exactly "10.0" is rejected.
@@ -453,8 +458,8 @@ namespace FenteDex
 		{ 
             byte acPlugged = 0;
 			// The sample is taken before the sleep, so recovery is reported up to 3 s after the
-			// charger is plugged in.
-			while (acPlugged != 1)
+			// charger is plugged in. Closing the window ends the wait.
+			while (acPlugged != 1 && !formclose)
 			{
                 _SYSTEM_POWER_STATUS status = new _SYSTEM_POWER_STATUS();
                 GetSystemPowerStatus(ref status);
@@ -471,8 +476,8 @@ namespace FenteDex
 		{
 			byte batteryPlugged = 0;
 			// Polls until the battery reports at least 20 percent, then re-enables the button on
-			// the UI thread.
-			while (batteryPlugged < 20)
+			// the UI thread. Closing the window ends the wait.
+			while (batteryPlugged < 20 && !formclose)
 			{
 				_SYSTEM_POWER_STATUS status = new _SYSTEM_POWER_STATUS();
 				GetSystemPowerStatus(ref status);
@@ -1193,6 +1198,7 @@ namespace FenteDex
             // PreviousVersion and status "1" are written only when a previous version is known.
             if (fr_version.Length == 0)
             {
+                key.Close();
                 return;
             }
             key.SetValue("PreviousVersion", fr_version);
@@ -1211,10 +1217,11 @@ namespace FenteDex
 
         private void writefw_status(string fwstatus) {
             RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey("SOFTWARE\\BRIVERIA");
-            key.CreateSubKey("PDFWVersion");
+            key.CreateSubKey("PDFWVersion").Close();
             RegistryKey key_quest = key.OpenSubKey("PDFWVersion", true);
             key_quest.SetValue("status", fwstatus);
             key_quest.Close();
+            key.Close();
         }
         private void add_information(string info){
             Console.Write(info);
@@ -1223,14 +1230,17 @@ namespace FenteDex
         {
             // The file is opened and closed for every line, so the log is complete on disk after
             // each entry. Append creates the file when it is missing.
-            FileStream log = new FileStream(path, FileMode.Append);
-            StreamWriter info = new StreamWriter(log);
-            info.Write(DateTime.Now.ToString("[HH:mm:ss] "));
-            info.Write(logcontent);
-            info.Write(Environment.NewLine);
-            info.Flush();
-            info.Close();
-            log.Close();
+            lock (loglock)
+            {
+                FileStream log = new FileStream(path, FileMode.Append);
+                StreamWriter info = new StreamWriter(log);
+                info.Write(DateTime.Now.ToString("[HH:mm:ss] "));
+                info.Write(logcontent);
+                info.Write(Environment.NewLine);
+                info.Flush();
+                info.Close();
+                log.Close();
+            }
         }
         delegate void delegate_set_progress(int progress);
         private void internal_set_progress(int progress){
@@ -1296,26 +1306,31 @@ namespace FenteDex
 		}
         private void checkrecover(int progress)
         {
-            // The watcher threads call this, so the UI changes are marshalled to the UI thread.
+            // The watcher threads call this, so the UI changes are marshalled to the UI thread,
+            // unless the window is gone.
+            if (formclose) { return; }
             this.Invoke(new delegate_checkrecover(internal_checkrecover), progress);
         }
 
         private void unzip(string path, string password)
         {
             Writelog(logpath + logname, "Unzipping...");
-            Ionic.Zip.ZipFile mysqlCloneInfo = Ionic.Zip.ZipFile.Read(path);
-            if (password != null && password != string.Empty)
+            // Disposed at the end, so the archive is not held open for the rest of the run.
+            using (Ionic.Zip.ZipFile mysqlCloneInfo = Ionic.Zip.ZipFile.Read(path))
             {
-                mysqlCloneInfo.Password = password;
-            }
-            // Replace removes every ".zip" in the path, including any inside folder names above
-            // the archive.
-            string destinationFilePath = path.Replace(".zip", "");
-            foreach (ZipEntry e in mysqlCloneInfo)
-            {
-                // DoNotOverwrite keeps files already in fw, which is why the folder is deleted at
-                // the end of every run.
-                e.Extract(destinationFilePath, ExtractExistingFileAction.DoNotOverwrite);
+                if (password != null && password != string.Empty)
+                {
+                    mysqlCloneInfo.Password = password;
+                }
+                // Replace removes every ".zip" in the path, including any inside folder names above
+                // the archive.
+                string destinationFilePath = path.Replace(".zip", "");
+                foreach (ZipEntry e in mysqlCloneInfo)
+                {
+                    // DoNotOverwrite keeps files already in fw, which is why the folder is deleted at
+                    // the end of every run.
+                    e.Extract(destinationFilePath, ExtractExistingFileAction.DoNotOverwrite);
+                }
             }
         }
 

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
 
@@ -38,6 +40,27 @@ namespace FenteDex.Tests
             // The program does not wait for CMD.exe.
             foreach (string service in Machine.DiagnosisServices)
                 Assert.That(Machine.Wait(() => Machine.Service(service) == "Running", 10), Is.True);
+        }
+
+        [Test]
+        public void Log_keeps_every_line_when_the_update_and_polling_threads_write_at_once()
+        {
+            string log = Path.Combine(Path.GetTempPath(), "fentedex-tests", "two-writers.log");
+            File.Delete(log);
+            using (var app = new App())
+            {
+                Form1 form = app.Get(f => f);
+                Exception error = null;
+                var writers = Enumerable.Range(0, 2).Select(n => new Thread(() =>
+                {
+                    try { for (int i = 0; i < 200; i++) form.Writelog(log, "line " + n); }
+                    catch (Exception e) { error = e; }
+                })).ToList();
+                writers.ForEach(writer => writer.Start());
+                writers.ForEach(writer => writer.Join());
+                Assert.That(error, Is.Null);
+            }
+            Assert.That(File.ReadAllLines(log).Length, Is.EqualTo(400));
         }
 
         [Test]

@@ -147,9 +147,8 @@ namespace FenteDex.Tests
 
         /// <summary>
         /// Closes the window unless it is updating: that one closes itself after its countdown, and
-        /// closing it sooner ends the program, as does a power watcher that finds it gone. So the
-        /// machine is plugged in first and the watchers end, and the update thread, which goes on
-        /// for a moment after the window closes, is waited for.
+        /// closing it sooner ends the program. The machine is plugged in first so the watchers end,
+        /// and the update thread, which goes on for a moment after the window closes, is waited for.
         /// </summary>
         public void Dispose()
         {
@@ -157,11 +156,14 @@ namespace FenteDex.Tests
             foreach (string watcher in new[] { "checkacthread", "checkbatterythread" })
                 Worker(watcher)?.Join(TimeSpan.FromSeconds(10));
             if (!Shows("updateButton")) thread.Join(TimeSpan.FromSeconds(120));
-            if (thread.IsAlive) form.Invoke((Action)form.Close);
+            if (thread.IsAlive) Close();
             thread.Join();
             Worker("flashthread")?.Join();
         }
 
-        Thread Worker(string field) => typeof(Form1).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form) as Thread;
+        /// <summary>Closes the window as the user does: the window system's close, not the program's.</summary>
+        public void Close() => form.Invoke((Action)form.Close);
+
+        public Thread Worker(string field) => typeof(Form1).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form) as Thread;
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using NUnit.Framework;
 
@@ -36,6 +37,21 @@ namespace FenteDex.Tests
                 Machine.Power(true, 80);
                 Assert.That(Machine.Wait(() => app.Enabled("updateButton"), 8), Is.True);
                 Assert.That(app.Shows("check_PowerSourcelabel"), Is.False);
+            }
+        }
+
+        [Test]
+        public void Closing_the_window_while_unplugged_ends_the_ac_watcher()
+        {
+            Machine.Power(false, 80);
+            using (var app = new App())
+            {
+                app.Click("updateButton");
+                Thread watcher = app.Worker("checkacthread");
+                app.Close();
+                Assert.That(app.Closes(5), Is.True);
+                // Left running, it kept the program alive and Invoked on the closed window once AC came back.
+                Assert.That(watcher.Join(TimeSpan.FromSeconds(5)), Is.True, "the watcher goes on after the window closed");
             }
         }
 
