@@ -142,7 +142,7 @@ namespace FenteDex
                     {
                         Console.WriteLine("estimate power");
                         int flag;
-                        if (Int32.TryParse(data.Value.ToString(), out flag))
+                        if (Int32.TryParse(String.Format("{0}", data.Value), out flag))
                         {
                             estimateBatteryPower = flag;
                         }

@@ -29,10 +29,10 @@ namespace FenteDex
             {
                 baroffset = this.Width- this.indeximage.Width;
             }
-            g1.FillRectangle(new SolidBrush(Color.FromArgb(33, 27, 25)) , 0, 0, rec.Width, rec.Height);
+            using (SolidBrush back = new SolidBrush(Color.FromArgb(33, 27, 25))) g1.FillRectangle(back, 0, 0, rec.Width, rec.Height);
             // The red fill is lastprogress pixels wide and runs from y = 10 to Height - 10,
             // leaving a 10-pixel frame band above and below.
-            g1.FillRectangle(new SolidBrush(Color.FromArgb(207, 10, 44)),0, 10, lastprogress, rec.Height - 20);
+            using (SolidBrush bar = new SolidBrush(Color.FromArgb(207, 10, 44))) g1.FillRectangle(bar, 0, 10, lastprogress, rec.Height - 20);
 
 
             baroffset = baroffset + 5;
@@ -44,16 +44,21 @@ namespace FenteDex
             g1.DrawLine(p, 0, rec.Height-1, rec.Width, rec.Height-1);
             g1.DrawLine(p, 0, rec.Height - 5, 0, rec.Height);
             g1.DrawLine(p, rec.Width - 1, rec.Height - 5, rec.Width-1, rec.Height);
+            p.Dispose();
             
             
             
             // The bar grows one pixel per paint toward Width * Value / Maximum, for example 400 *
-            // 50 / 100 = 200. A Maximum of zero throws.
+            // 50 / 100 = 200, and drops straight back when Value is lowered. A Maximum of zero
+            // throws. The Graphics belongs to the paint event, which disposes it.
             if (lastprogress < this.Width * this.Value / this.Maximum)
             {
                 this.lastprogress++;
             }
-            g1.Dispose();
+            else
+            {
+                this.lastprogress = this.Width * this.Value / this.Maximum;
+            }
         }
 
     }
