@@ -51,13 +51,14 @@ namespace FenteDex
             // The bar grows one pixel per paint toward Width * Value / Maximum, for example 400 *
             // 50 / 100 = 200, and drops straight back when Value is lowered. A Maximum of zero
             // throws. The Graphics belongs to the paint event, which disposes it.
-            if (lastprogress < this.Width * this.Value / this.Maximum)
+            int target = this.Width * this.Value / this.Maximum;
+            if (lastprogress < target)
             {
                 this.lastprogress++;
             }
             else
             {
-                this.lastprogress = this.Width * this.Value / this.Maximum;
+                this.lastprogress = target;
             }
         }
 
