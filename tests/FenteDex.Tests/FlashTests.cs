@@ -7,7 +7,7 @@ using NUnit.Framework;
 
 namespace FenteDex.Tests
 {
-    /// <summary>Jobs J3, J4 and J5: the update that TestFwFileName.txt starts at load, and how it ends.</summary>
+    /// <summary>The update that TestFwFileName.txt starts at load, and how it ends.</summary>
     public class FlashTests
     {
         [SetUp]

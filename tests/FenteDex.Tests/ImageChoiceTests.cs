@@ -3,7 +3,7 @@ using NUnit.Framework;
 namespace FenteDex.Tests
 {
     /// <summary>
-    /// Job J3 through the Update button: which image in fw.zip the program picks for the device,
+    /// The update through the Update button: which image in fw.zip the program picks for the device,
     /// and whether its version calls for a flash.
     /// </summary>
     public class ImageChoiceTests

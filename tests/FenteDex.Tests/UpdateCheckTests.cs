@@ -4,7 +4,7 @@ using NUnit.Framework;
 
 namespace FenteDex.Tests
 {
-    /// <summary>Job J2: what the Update click checks before it flashes.</summary>
+    /// <summary>What the Update click checks before it flashes.</summary>
     public class UpdateCheckTests
     {
         [SetUp]

@@ -6,7 +6,7 @@ using NUnit.Framework;
 
 namespace FenteDex.Tests
 {
-    /// <summary>Jobs J1 (start) and J6 (drag).</summary>
+    /// <summary>The window at start, and dragging it.</summary>
     public class WindowTests
     {
         [SetUp]
