@@ -138,7 +138,7 @@ namespace FenteDex
             {
                 foreach (PropertyData data in mo.Properties)
                 {
-                    if (String.Format("{0}", data.Name) == "EstimatedChargeRemaining")
+                    if (data.Name == "EstimatedChargeRemaining")
                     {
                         Console.WriteLine("estimate power");
                         int flag;

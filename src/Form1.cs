@@ -710,7 +710,7 @@ namespace FenteDex
 
 
 			//no new version
-			if ((path).Equals("Already latest version") || path.Equals("No file found!!")){
+			if (path.Equals("Already latest version") || path.Equals("No file found!!")){
                 isLatestVersion = true;
                 // With an empty previous version, flashtask_writeregistry stores the current
                 // version but not status "1". Status "4" follows.
@@ -980,8 +980,7 @@ namespace FenteDex
                 // The command runs without waiting for it to finish, so the diagnostic services
                 // may still be stopping when flashing begins.
                 var cmdstartinfo = new ProcessStartInfo { WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = true };
-                string arguments = (commandline);
-                cmdstartinfo.Arguments = arguments;
+                cmdstartinfo.Arguments = commandline;
                 cmdstartinfo.CreateNoWindow = true;
                 cmdstartinfo.FileName = "CMD.exe";
             var startcmd = new Process { StartInfo = cmdstartinfo };
@@ -1048,7 +1047,7 @@ namespace FenteDex
         }
 
         private string flashtask_binpath(string project, string currentversion, string pdic_verion, string pdic_device, string mux_version){
-            string file = ""; file = "No file found!!";
+            string file = "No file found!!";
             // File names are split on '_' and need at least nine fields. Field 2 gives the device
             // (characters 3–7), fields 3 and 4 the version, field 6 the project and field 8 the
             // mux version.
@@ -1177,8 +1176,7 @@ namespace FenteDex
             try
             {
                 var startinfo = new ProcessStartInfo { WindowStyle = ProcessWindowStyle.Hidden, UseShellExecute = true };
-                string arguments = ("/C net start LightingService");
-                startinfo.Arguments = arguments;
+                startinfo.Arguments = "/C net start LightingService";
                 startinfo.CreateNoWindow = true;
                 startinfo.FileName = "CMD.exe";
                 var start = new Process { StartInfo = startinfo };

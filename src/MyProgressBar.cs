@@ -10,7 +10,7 @@ namespace FenteDex
 		/// </summary>
         private int lastprogress;
         int baroffset;
-        Bitmap indeximage = new System.Drawing.Bitmap((System.Drawing.Image)FenteDex.Properties.Resources.belvodex_btn_normal);
+        Bitmap indeximage = new System.Drawing.Bitmap(FenteDex.Properties.Resources.belvodex_btn_normal);
         public MyProgressBar()
 		{
 
