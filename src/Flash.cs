@@ -141,10 +141,10 @@ namespace FenteDex
                     if (data.Name == "EstimatedChargeRemaining")
                     {
                         Console.WriteLine("estimate power");
-                        int flag;
-                        if (Int32.TryParse(String.Format("{0}", data.Value), out flag))
+                        int charge;
+                        if (Int32.TryParse(String.Format("{0}", data.Value), out charge))
                         {
-                            estimateBatteryPower = flag;
+                            estimateBatteryPower = charge;
                         }
                     }
                 }

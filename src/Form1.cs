@@ -143,18 +143,18 @@ namespace FenteDex
             {
                 // Opens the 64-bit registry view even when the process runs as 32-bit. Creating
                 // keys under HKLM needs administrator rights.
-                RegistryKey key32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey("SOFTWARE\\BRIVERIA");
+                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey("SOFTWARE\\BRIVERIA");
                 // OpenSubKey returns null when PDFWVersion is missing, and the GetValue call then
                 // throws. The catch below creates the subkey with status "0".
-                RegistryKey key_quest = key32.OpenSubKey("PDFWVersion", true);
+                RegistryKey key_quest = key.OpenSubKey("PDFWVersion", true);
                 status = (string)key_quest.GetValue("status", "");
                 key_quest.Close();
             }
             catch (Exception)
             {
-                RegistryKey key32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey("SOFTWARE\\BRIVERIA");
-                key32.CreateSubKey("PDFWVersion");
-                RegistryKey key_quest = key32.OpenSubKey("PDFWVersion", true);
+                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey("SOFTWARE\\BRIVERIA");
+                key.CreateSubKey("PDFWVersion");
+                RegistryKey key_quest = key.OpenSubKey("PDFWVersion", true);
                 key_quest.SetValue("status", "0");
                 status = (string)key_quest.GetValue("status", "");
                 key_quest.Close();
@@ -1022,9 +1022,9 @@ namespace FenteDex
 
         private void updatetask(string path){
 
-            int filepath = Flash.OEM_MainUpdateTask(path);
-            Writelog(logpath + logname, "[UpdateFW] filepath : " + filepath);
-            if (filepath == 1){
+            int result = Flash.OEM_MainUpdateTask(path);
+            Writelog(logpath + logname, "[UpdateFW] filepath : " + result);
+            if (result == 1){
                 Writelog(logpath + logname, "[UpdateFW] MainUpdateFail! ");
                 return;
             }
@@ -1314,16 +1314,16 @@ namespace FenteDex
         {
             Writelog(logpath + logname, "Unzipping...");
             // Disposed at the end, so the archive is not held open for the rest of the run.
-            using (Ionic.Zip.ZipFile mysqlCloneInfo = Ionic.Zip.ZipFile.Read(path))
+            using (Ionic.Zip.ZipFile zip = Ionic.Zip.ZipFile.Read(path))
             {
                 if (password != null && password != string.Empty)
                 {
-                    mysqlCloneInfo.Password = password;
+                    zip.Password = password;
                 }
                 // Replace removes every ".zip" in the path, including any inside folder names above
                 // the archive.
                 string destinationFilePath = path.Replace(".zip", "");
-                foreach (ZipEntry e in mysqlCloneInfo)
+                foreach (ZipEntry e in zip)
                 {
                     // DoNotOverwrite keeps files already in fw, which is why the folder is deleted at
                     // the end of every run.

@@ -191,22 +191,22 @@ namespace FenteDex
 			try
 			{
 				Writelog(logfile, "[Check] Get registry");
-				RegistryKey CDC = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA").OpenSubKey("PDFWVersion", true);
-				string value = CDC.GetValue("status", "").ToString();
+				RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA").OpenSubKey("PDFWVersion", true);
+				string value = key.GetValue("status", "").ToString();
 				WriteDebuglog(logfile, "[Check] Try to close");
-				CDC.Close();
+				key.Close();
 			}
 			catch (Exception)
 			{
 				Writelog(logfile, "[Check] Create Registry");
-				RegistryKey CDC;
-				CDC = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
-				CDC.CreateSubKey("PDFWVersion");
-				RegistryKey Version = CDC.OpenSubKey("PDFWVersion", true);
-				Version.SetValue("status", "0");
-				string value = Version.GetValue("status", "").ToString();
+				RegistryKey key;
+				key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
+				key.CreateSubKey("PDFWVersion");
+				RegistryKey subkey = key.OpenSubKey("PDFWVersion", true);
+				subkey.SetValue("status", "0");
+				string value = subkey.GetValue("status", "").ToString();
 				WriteDebuglog(logfile, "[Check] try to close exception");
-				Version.Close();
+				subkey.Close();
 			}
 		}
 		private void switchPage(Grid preGrid, Grid nextGrid)
@@ -828,13 +828,13 @@ namespace FenteDex
 		private void writefw_status(string fwstatus)
 		{
 
-			RegistryKey CDC;
-			CDC = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
-			CDC.CreateSubKey("PDFWVersion").Close();
-			RegistryKey Version = CDC.OpenSubKey("PDFWVersion", true);
-			Version.SetValue("status", fwstatus);
-			Version.Close();
-			CDC.Close();
+			RegistryKey key;
+			key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
+			key.CreateSubKey("PDFWVersion").Close();
+			RegistryKey subkey = key.OpenSubKey("PDFWVersion", true);
+			subkey.SetValue("status", fwstatus);
+			subkey.Close();
+			key.Close();
 		}
 
 		public void WriteDebuglog(string path, string logcontent)
@@ -1194,33 +1194,33 @@ namespace FenteDex
 		private void flashtask_writeregistry(string fw_version, string now_version)
 		{
 
-			RegistryKey CDC;
-			CDC = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
-			CDC.CreateSubKey("PDFWVersion");
-			CDC = CDC.OpenSubKey("PDFWVersion", true);
-			CDC.SetValue("Version", common.readversionini(exepath + "version.ini"));
-			CDC.SetValue("PDICVersion", host.sICVersion);
-			CDC.SetValue("DisplayName", "ZENRONOR");
-			CDC.SetValue("CurrentPDVersion", now_version);
+			RegistryKey key;
+			key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
+			key.CreateSubKey("PDFWVersion");
+			key = key.OpenSubKey("PDFWVersion", true);
+			key.SetValue("Version", common.readversionini(exepath + "version.ini"));
+			key.SetValue("PDICVersion", host.sICVersion);
+			key.SetValue("DisplayName", "ZENRONOR");
+			key.SetValue("CurrentPDVersion", now_version);
 			if (fw_version.Length == 0)
 			{
-				CDC.Close();
+				key.Close();
 				return;
 			}
-			CDC.SetValue("PreviousVersion", fw_version);
-			CDC.SetValue("status", "1");
-			CDC.Close();
+			key.SetValue("PreviousVersion", fw_version);
+			key.SetValue("status", "1");
+			key.Close();
 		}
 
 		private void flashtask_writeregistry_only_tool_Ver()
 		{
-			RegistryKey CDC;
-			CDC = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
-			CDC.CreateSubKey("PDFWVersion");
-			RegistryKey Version = CDC.OpenSubKey("PDFWVersion", true);
-			Version.SetValue("DisplayName", "ZENRONOR");
-			Version.SetValue("Version", common.readversionini(exepath + "version.ini"));
-			Version.Close();
+			RegistryKey key;
+			key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
+			key.CreateSubKey("PDFWVersion");
+			RegistryKey subkey = key.OpenSubKey("PDFWVersion", true);
+			subkey.SetValue("DisplayName", "ZENRONOR");
+			subkey.SetValue("Version", common.readversionini(exepath + "version.ini"));
+			subkey.Close();
 		}
 
 		#region Secret
@@ -1259,12 +1259,12 @@ namespace FenteDex
 		/// </summary>
 		private void write_endflag(string fwstatus)
 		{
-			RegistryKey CDC;
-			CDC = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
-			CDC.CreateSubKey("PDFWVersion");
-			RegistryKey Version = CDC.OpenSubKey("PDFWVersion", true);
-			Version.SetValue("EndFlag", fwstatus);
-			Version.Close();
+			RegistryKey key;
+			key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\BRIVERIA");
+			key.CreateSubKey("PDFWVersion");
+			RegistryKey subkey = key.OpenSubKey("PDFWVersion", true);
+			subkey.SetValue("EndFlag", fwstatus);
+			subkey.Close();
 		}
 
 		/// <summary>
